@@ -178,9 +178,9 @@ namespace Menu_Menu_Menu
                 nullBytes = new byte[256 - mapSlots[MapSlotIndx].Scenario.Length];
                 bw.Write(nullBytes);
             }
-            bw.Write(mapSlots[MapSlotIndx].End);
             if (mapFilter == 1)
             {
+                bw.Write(mapSlots[MapSlotIndx].End);
                 bw.Write(mapSlots[MapSlotIndx].Locked);
                 bw.Write(mapSlots[MapSlotIndx].TeamOptions);
             }
@@ -234,9 +234,9 @@ namespace Menu_Menu_Menu
                     nullBytes = new byte[256 - mapSlots[i].Scenario.Length];
                     bw.Write(nullBytes);
                 }
-                bw.Write(mapSlots[i].End);
                 if (mapFilter == 1)
                 {
+                    bw.Write(mapSlots[i].End);
                     bw.Write(mapSlots[i].Locked);
                     bw.Write(mapSlots[i].TeamOptions);
                 }
@@ -490,5 +490,83 @@ namespace Menu_Menu_Menu
         public int ImgSize;
         public byte[] ImgBuffer;
         public Bitmap Img;
+    }
+    public class Map
+    {
+        // Main Variables
+        public string path;
+        public MapHeader header;
+        public MapIndex index;
+        public MapTags tags;
+        public BitmapDecoder bitm;
+
+        public Map(string path)
+        {
+            this.path = path;
+            BinaryReader br = new BinaryReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+            header = new MapHeader(br);
+            index = new MapIndex(br, header);
+            tags = new MapTags(br, index);
+            bitm = new BitmapDecoder();
+            br.Close();
+        }
+    }
+    public class MapHeader
+    {
+        public int indexOffset, metaStart, metaSize, nonRawSize;
+
+        public MapHeader(BinaryReader br)
+        {
+            br.BaseStream.Position = 16;
+            indexOffset = br.ReadInt32();
+            // The meta region starts right after the index
+            metaStart = indexOffset + br.ReadInt32();
+            metaSize = br.ReadInt32();
+            nonRawSize = br.ReadInt32();
+        }
+    }
+    public class MapIndex
+    {
+        public int offsetOfObjectIndex, objectCount, secondaryMagic;
+
+        public MapIndex(BinaryReader br, MapHeader header)
+        {
+            br.BaseStream.Position = header.indexOffset;
+            // The first value is the memory address of the tag-type list behind this 32-byte header
+            int primaryMagic = br.ReadInt32() - (header.indexOffset + 32);
+            br.BaseStream.Position += 4;
+            offsetOfObjectIndex = br.ReadInt32() - primaryMagic;
+            br.BaseStream.Position += 12;
+            objectCount = br.ReadInt32();
+            // Tag 0's meta starts the meta region
+            br.BaseStream.Position = offsetOfObjectIndex + 8;
+            secondaryMagic = br.ReadInt32() - header.metaStart;
+        }
+    }
+    public class MapTags
+    {
+        public Tag[] tagsList;
+
+        public MapTags(BinaryReader br, MapIndex index)
+        {
+            tagsList = new Tag[index.objectCount];
+            br.BaseStream.Position = index.offsetOfObjectIndex;
+            for (int i = 0; i < tagsList.Length; i++)
+            {
+                // The class is stored as a little-endian int, so its letters stand reversed
+                char[] type = Encoding.ASCII.GetChars(br.ReadBytes(4));
+                Array.Reverse(type);
+                tagsList[i].Type = new string(type);
+                tagsList[i].Ident = br.ReadInt32();
+                tagsList[i].RawMetaOffset = br.ReadInt32();
+                tagsList[i].MetaOffset = tagsList[i].RawMetaOffset - index.secondaryMagic;
+                tagsList[i].MetaSize = br.ReadInt32();
+            }
+        }
+        public int FindTagIndexByID(int id)
+        {
+            for (int i = 0; i < tagsList.Length; i++) if (tagsList[i].Ident == id) return i;
+            return -1;
+        }
     }
 }
