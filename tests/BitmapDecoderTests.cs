@@ -20,7 +20,9 @@ namespace Menu_Menu_Menu.Tests
         [Fact]
         public void DecodesEachSlotsPreviewImage()
         {
-            MainMenu mm = TestMap.Load(TestMap.Write(), 0);
+            string path = TestMap.Write();
+            MainMenu mm = TestMap.Load(path, 0);
+            File.Delete(path);
             Bitmap img = mm.mapSlots[1].Img;
             Assert.Equal(new Size(8, 4), img.Size);
             // Texel (3, 1) is stored at index 7 and (5, 2) at 25: x0 y0 x1 y1, then x2 alone

@@ -7,7 +7,9 @@ namespace Menu_Menu_Menu.Tests
         [Fact]
         public void OpensHeaderIndexAndTags()
         {
-            Map map = new Map(TestMap.Write());
+            string path = TestMap.Write();
+            Map map = new Map(path);
+            System.IO.File.Delete(path);
             Assert.Equal(6, map.index.objectCount);
             Assert.Equal(new[] { "matg", "bitm", "bitm", "sbsp", "bitm", "bitm" }, System.Array.ConvertAll(map.tags.tagsList, t => t.Type));
             Assert.Equal(TestMap.Magic, map.index.secondaryMagic);
