@@ -132,9 +132,18 @@ namespace Menu_Menu_Menu
         }
 
         // Save Functions
+        void CheckMapSlotLengths(MapSlot ms)
+        {
+            // A string longer than its field would stop a save halfway, so it is refused before
+            // the file is opened.
+            if (Array.Exists(ms.Names, n => n.Length > 32) || ms.mapName.Length > 32) throw new ArgumentException("A name is longer than 32 characters.");
+            if (Array.Exists(ms.Descriptions, d => d.Length > 128) || ms.mapDescription.Length > 128) throw new ArgumentException("A description is longer than 128 characters.");
+            if (mapFilter == 1 && ms.Scenario.Length > 256) throw new ArgumentException("The scenario is longer than 256 characters.");
+        }
         public void SaveMapSlot(int MapSlotIndx)
         {
             // Function will save just 1 mapslot
+            CheckMapSlotLengths(mapSlots[MapSlotIndx]);
 
             BinaryWriter bw = new BinaryWriter(new FileStream(map.path, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite));
             bw.BaseStream.Position = mapSlots[MapSlotIndx].metaOffset;
@@ -149,8 +158,8 @@ namespace Menu_Menu_Menu
             {
                 writeChar = enc.GetBytes(mapSlots[MapSlotIndx].Names[i]);
                 bw.Write(writeChar);
-                // A name that encodes to more than 64 bytes makes this length negative and the
-                // allocation throws. So each string must stay within 32 UTF-16 characters.
+                // CheckMapSlotLengths keeps each name within 32 UTF-16 characters, so this length
+                // is never negative.
                 nullBytes = new byte[64 - writeChar.Length];
                 bw.Write(nullBytes);
             }
@@ -193,6 +202,7 @@ namespace Menu_Menu_Menu
         public void SaveAllChanges()
         {
             // First write all of the mapslots to the map
+            foreach (MapSlot ms in mapSlots) CheckMapSlotLengths(ms);
             BinaryWriter bw = new BinaryWriter(new FileStream(map.path, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite));
             
             // This repeats SaveMapSlot for every slot while keeping one file handle open.

@@ -80,6 +80,13 @@ namespace Menu_Menu_Menu.Tests
             Assert.Equal(22, mm.mapSlots[0].End);
             AssertSlot(mm.mapSlots[0], 2);
             AssertSlot(mm.mapSlots[1], 3);
+
+            // A name too long for its field is refused before anything is written
+            byte[] before = File.ReadAllBytes(path);
+            mm.mapSlots[1].Start = 99;
+            mm.mapSlots[1].Names[1] = new string('x', 33);
+            Assert.Throws<ArgumentException>(() => mm.SaveMapSlot(1));
+            Assert.Equal(before, File.ReadAllBytes(path));
         }
 
         [Fact]
@@ -92,6 +99,13 @@ namespace Menu_Menu_Menu.Tests
             for (int s = 0; s < 2; s++) Assert.Equal("all" + s, mm.mapSlots[s].mapName);
             Assert.Equal(TestMap.Name(1, 0), mm.mapSlots[1].Names[0]);
             Assert.Equal(12, TestMap.Load(path, 1).mapSlots[0].Start);
+
+            // A description too long for its field stops the save before any slot is written
+            byte[] before = File.ReadAllBytes(path);
+            mm.mapSlots[0].mapName = "unsaved";
+            mm.mapSlots[1].Descriptions[0] = new string('x', 129);
+            Assert.Throws<ArgumentException>(() => mm.SaveAllChanges());
+            Assert.Equal(before, File.ReadAllBytes(path));
         }
 
         [Fact]
