@@ -364,8 +364,8 @@ namespace Menu_Menu_Menu
             // The change is measured against the header values held in memory. Those must match
             // the file before the call, or the sizes drift.
             int metaSizeChange = newMapSize - map.header.metaStart - map.header.metaSize; //Calculate the increase in map size
-            bw.Write((int)(map.header.metaSize += metaSizeChange));
-            bw.Write((int)(map.header.nonRawSize += metaSizeChange)); // Nonraw Size Shift
+            bw.Write(map.header.metaSize += metaSizeChange);
+            bw.Write(map.header.nonRawSize += metaSizeChange); // Nonraw Size Shift
             br.Close();
             bw.Close();
         }
@@ -444,8 +444,8 @@ namespace Menu_Menu_Menu
             bw.Write(newMapSize);
             br.BaseStream.Position = 24;
             int metaSizeChange = newMapSize - map.header.metaStart - map.header.metaSize; //Calculate the change in map size
-            bw.Write((int)(map.header.metaSize += metaSizeChange));
-            bw.Write((int)(map.header.nonRawSize += metaSizeChange)); // Nonraw Size Shift
+            bw.Write(map.header.metaSize += metaSizeChange);
+            bw.Write(map.header.nonRawSize += metaSizeChange); // Nonraw Size Shift
             br.Close();
             bw.Close();
         }
