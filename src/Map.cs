@@ -186,9 +186,6 @@ namespace Menu_Menu_Menu
                 bw.Write(mapSlots[MapSlotIndx].Scenario.ToCharArray());
                 nullBytes = new byte[256 - mapSlots[MapSlotIndx].Scenario.Length];
                 bw.Write(nullBytes);
-            }
-            if (mapFilter == 1)
-            {
                 bw.Write(mapSlots[MapSlotIndx].End);
                 bw.Write(mapSlots[MapSlotIndx].Locked);
                 bw.Write(mapSlots[MapSlotIndx].TeamOptions);
@@ -243,9 +240,6 @@ namespace Menu_Menu_Menu
                     bw.Write(mapSlots[i].Scenario.ToCharArray());
                     nullBytes = new byte[256 - mapSlots[i].Scenario.Length];
                     bw.Write(nullBytes);
-                }
-                if (mapFilter == 1)
-                {
                     bw.Write(mapSlots[i].End);
                     bw.Write(mapSlots[i].Locked);
                     bw.Write(mapSlots[i].TeamOptions);
